@@ -27,7 +27,11 @@ namespace Unity.Options
             return Regex.Replace(fieldName, "(?<!^)([A-Z])", "-$1").ToLowerInvariant();
         }
 
-        /// <summary>Sets the options found in args and returns the arguments that no option took.</summary>
+        /// <summary>
+        /// Sets the options found in args and returns the arguments that no option took. A string[]
+        /// option gathers every use, and a comma splits a value unless white space follows it, so
+        /// that an assembly-qualified name ("My.Step, MyAssembly") stays whole.
+        /// </summary>
         public static IEnumerable<string> Prepare(string[] args, Assembly assembly, bool includeReferencedAssemblies)
         {
             var set = new OptionSet();
@@ -41,7 +45,7 @@ namespace Unity.Options
                     set.Add(names, "", v => target.SetValue(null, v != null));
                 else if (type == typeof(string[]))
                     set.Add(names + "=", "", v => target.SetValue(null,
-                        ((string[])target.GetValue(null) ?? new string[0]).Concat(v.Split(',')).ToArray()));
+                        ((string[])target.GetValue(null) ?? new string[0]).Concat(Regex.Split(v, ",(?!\\s)")).ToArray()));
                 else if (type.IsEnum)
                     set.Add(names + "=", "", v => target.SetValue(null, Enum.Parse(type, v, true)));
                 else
