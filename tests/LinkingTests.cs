@@ -126,18 +126,18 @@ class Impl : IUnusedMethod, IDisposable { public void Never() {} void IDisposabl
 enum Color { Red, Green }
 [AttributeUsage(AttributeTargets.All)] class TagAttribute : Attribute { public Type Kind; }
 class Stat { public static readonly int Value; static Stat() { Value = 7; } }
-class Prop { public int Size { get; set; } public int Other { get; set; } }
+class Prop { public int Size { get; set; } public int Other { get; set; } public event Action Changed; }
 class App {
   [Tag(Kind = typeof(Color))] static void Main() {
     Base b = new Derived(); Console.WriteLine(b.Name());
     using (new Impl()) {}
     Func<int, int> f = x => x + Stat.Value; Console.WriteLine(f(1) + "" "" + Color.Green);
-    Console.WriteLine(new Prop { Size = 3 }.Size);
+    var prop = new Prop { Size = 3 }; prop.Changed += () => {}; Console.WriteLine(prop.Size);
   } }");
             Assert.Equal(0, Link(dir, "-a", app, "-d", Mono45, "-l", "none").Code);
             var output = Path.Combine(dir, "out", "App.exe");
             Has(output, "Derived::Name", "Impl::System.IDisposable.Dispose", "Color::Red", "Color::value__", "TagAttribute::Kind",
-                "Stat::.cctor", "Prop::Size", "Prop::get_Size");
+                "Stat::.cctor", "Prop::Size", "Prop::get_Size", "Prop::remove_Changed");
             Lacks(output, "Derived::Unused", "Base::Unused", "IUnusedMethod::Never", "Impl::Never", "Prop::Other", "Prop::get_Other");
             Assert.Equal("derived\ndisposed\n8 Green\n3\n", Run("mono", "out/App.exe", dir).Output);
         }

@@ -227,10 +227,13 @@ namespace Mono.Linker.Steps
                 Annotations.Mark(property);
                 MarkCustomAttributes(property);
             }
+            // An event is only valid with both its add and remove accessors.
             foreach (var evt in type.Events.Where(e => e.AddMethod == method || e.RemoveMethod == method || e.InvokeMethod == method))
             {
                 Annotations.Mark(evt);
                 MarkCustomAttributes(evt);
+                MarkMethod(evt.AddMethod);
+                MarkMethod(evt.RemoveMethod);
             }
         }
 
