@@ -290,8 +290,6 @@ namespace Mono.Linker.Steps
         protected void MarkCustomAttribute(CustomAttribute attribute)
         {
             MarkMethod(attribute.Constructor);
-            if (!attribute.HasConstructorArguments && !attribute.HasProperties && !attribute.HasFields)
-                return;
             foreach (var argument in attribute.ConstructorArguments)
                 MarkArgument(argument);
             var type = ResolveTypeDefinition(attribute.AttributeType);
