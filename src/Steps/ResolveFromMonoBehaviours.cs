@@ -89,6 +89,9 @@ namespace AlreTro.Steps
         {
             if (processed == null)
                 processed = new HashSet<TypeDefinition>();
+            // A field typed by a generic parameter has nothing to resolve or walk.
+            if (fieldType.IsGenericParameter)
+                yield break;
             var resolved = fieldType.Resolve();
             // An unresolvable field type aborts stripping instead of being skipped.
             if (resolved == null)
@@ -96,8 +99,8 @@ namespace AlreTro.Steps
 
             if (processed.Contains(resolved))
                 yield break;
-            // The type is added before the serializable-kind check, so primitive and
-            // generic-parameter types are also recorded and never walked again.
+            // The type is added before the serializable-kind check, so primitive types are also
+            // recorded and never walked again.
             processed.Add(resolved);
 
             // only add serializable types
