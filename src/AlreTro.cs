@@ -119,14 +119,13 @@ namespace AlreTro
                 var symbolReader = new Mono.Cecil.Pdb.PdbReaderProvider().GetSymbolReader(assembly.MainModule, assembly.MainModule.FileName);
                 Annotations.AddSymbolReader(assembly, symbolReader, SymbolType.Pdb);
                 assembly.MainModule.ReadSymbols(symbolReader);
+                return;
             }
             catch
             {
                 // Ignore any exceptions, we'll just try another symbol reader.
             }
 
-            // The MDB attempt runs even after a PDB read succeeds; a second reader can be recorded
-            // in the annotations and read into the module.
             try
             {
                 var symbolReader = new Mono.Cecil.Mdb.MdbReaderProvider().GetSymbolReader(assembly.MainModule, assembly.MainModule.FileName);
