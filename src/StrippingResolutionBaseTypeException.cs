@@ -18,9 +18,9 @@ namespace AlreTro
             message.Write("ERROR: Failed to resolve base type {0} for type {1} in assembly {2}.dll", baseType, type, type.Module.Assembly.Name.Name);
 
             var apiLevelNames = ApiCompatibilityLevelNames.GetApiLevelNames(apiLevel);
-            // The hint is added only for subset levels and when the base type's namespace starts
-            // with "System.". The derived type's namespace does not matter.
-            if (apiLevelNames.ApiFullLevelName != null && baseType.Namespace.StartsWith("System."))
+            // The hint is added only for subset levels and when the base type's namespace is
+            // "System" or starts with "System.". The derived type's namespace does not matter.
+            if (apiLevelNames.ApiFullLevelName != null && (baseType.Namespace + ".").StartsWith("System."))
                 message.Write(". You are using api compatability level '{0}' and the assembly was likely built with the full profile. Try switching to compatibility level '{1}'.",
                     apiLevelNames.ApiLevelName, apiLevelNames.ApiFullLevelName);
             var messageString = message.ToString();

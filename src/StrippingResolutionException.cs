@@ -17,7 +17,7 @@ namespace AlreTro
             message.Write("ERROR: Failed to resolve type {0} in assembly {1}", type, type.Module.Assembly.FullName);
 
             var apiLevelNames = ApiCompatibilityLevelNames.GetApiLevelNames(apiLevel);
-            if (apiLevelNames.ApiFullLevelName != null && type.Namespace.StartsWith("System."))
+            if (apiLevelNames.ApiFullLevelName != null && (type.Namespace + ".").StartsWith("System."))
                 message.Write(". You are using api compatability level '{0}' and the assembly was likely built with the full profile. Try switching to compatibility level '{1}'.",
                     apiLevelNames.ApiLevelName, apiLevelNames.ApiFullLevelName);
             var messageString = message.ToString();

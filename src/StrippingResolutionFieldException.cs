@@ -19,7 +19,7 @@ namespace AlreTro
                 message.Write(" for type {0}", type);
 
             var apiLevelNames = ApiCompatibilityLevelNames.GetApiLevelNames(apiLevel);
-            if (apiLevelNames.ApiFullLevelName != null && fieldType.Namespace.StartsWith("System."))
+            if (apiLevelNames.ApiFullLevelName != null && (fieldType.Namespace + ".").StartsWith("System."))
                 message.Write(". You are using api compatability level '{0}' and the assembly was likely built with the full profile. Try switching to compatibility level '{1}'.",
                     apiLevelNames.ApiLevelName, apiLevelNames.ApiFullLevelName);
             var messageString = message.ToString();
