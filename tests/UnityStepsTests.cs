@@ -44,11 +44,11 @@ public class Program { public static void Main() { } }
 public class Inner { public float depth; }
 public class Player : UnityEngine.MonoBehaviour { public Settings settings; void Update() {} }
 public class Config : UnityEngine.ScriptableObject { public string title; void OnEnable() {} }
-public class Pool<T> : UnityEngine.MonoBehaviour { public T item; }
+public class Pool<T> : UnityEngine.MonoBehaviour { public T item; public T[] items; }
 public class Plain { public int x; }");
             Assert.Equal(0, Link(dir, "-a", game, "-d", Mono45, "-l", "none").Code);
             Has(Output(dir), "Player::.ctor", "Player::Update", "Player::settings", "Settings::volume", "Settings::inner", "Inner::depth",
-                "Config::.ctor", "Config::OnEnable", "Config::title", "Pool`1::item");
+                "Config::.ctor", "Config::OnEnable", "Config::title", "Pool`1::item", "Pool`1::items");
             Lacks(Output(dir), "Plain");
         }
 

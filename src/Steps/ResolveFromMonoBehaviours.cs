@@ -89,8 +89,8 @@ namespace AlreTro.Steps
         {
             if (processed == null)
                 processed = new HashSet<TypeDefinition>();
-            // A field typed by a generic parameter has nothing to resolve or walk.
-            if (fieldType.IsGenericParameter)
+            // A field typed by a generic parameter, or an array of one, has nothing to resolve or walk.
+            if (fieldType.GetElementType().IsGenericParameter)
                 yield break;
             var resolved = fieldType.Resolve();
             // An unresolvable field type aborts stripping instead of being skipped.
