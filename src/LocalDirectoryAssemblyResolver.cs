@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Diagnostics;
-using System.Threading;
 using Mono.Cecil;
 
 namespace AlreTro
@@ -14,23 +12,7 @@ namespace AlreTro
     /// </summary>
     public abstract class LocalDirectoryAssemblyResolver : Mono.Linker.AssemblyResolver
     {
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        ReaderParameters reader_parameters;
-
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        AssemblyResolveEventHandler ResolveFailure_;
-
-        internal ReaderParameters ReaderParameters
-        {
-            get
-            {
-                return reader_parameters;
-            }
-            set
-            {
-                reader_parameters = value;
-            }
-        }
+        internal ReaderParameters ReaderParameters { get; set; }
 
         protected LocalDirectoryAssemblyResolver()
         {
@@ -50,31 +32,7 @@ namespace AlreTro
             return Resolve (AssemblyNameReference.Parse (fullName), parameters);
         }
 
-        public event AssemblyResolveEventHandler ResolveFailure
-        {
-            add
-            {
-                AssemblyResolveEventHandler handler;
-
-                // Lock-free update: retry until the field still holds the delegate that was read,
-                // so a concurrent add or remove is never lost.
-                do
-                {
-                    handler = ResolveFailure_;
-                }
-                while(Interlocked.CompareExchange(ref ResolveFailure_, (AssemblyResolveEventHandler)System.Delegate.Combine(handler, value), handler) != handler);
-            }
-            remove
-            {
-                AssemblyResolveEventHandler handler;
-
-                do
-                {
-                    handler = ResolveFailure_;
-                }
-                while(Interlocked.CompareExchange(ref ResolveFailure_, (AssemblyResolveEventHandler)System.Delegate.Remove(handler, value), handler) != handler);
-            }
-        }
+        public event AssemblyResolveEventHandler ResolveFailure;
         // End of hack
 
         private AssemblyDefinition GetAssembly (string file, ReaderParameters parameters)
@@ -83,14 +41,14 @@ namespace AlreTro
             // resolver on the passed object itself, so a shared ReaderParameters keeps it
             // afterwards.
             if (parameters.AssemblyResolver == null)
-                    parameters.AssemblyResolver = this;
+                parameters.AssemblyResolver = this;
 
             return ModuleDefinition.ReadModule (file, parameters).Assembly;
         }
 
         public override AssemblyDefinition Resolve (AssemblyNameReference name)
         {
-            return Resolve (name, reader_parameters ?? new ReaderParameters ());
+            return Resolve (name, ReaderParameters ?? new ReaderParameters ());
         }
 
         public override AssemblyDefinition Resolve (AssemblyNameReference name, ReaderParameters parameters)
@@ -100,16 +58,16 @@ namespace AlreTro
 
             // Null parameters fall back to the configured ReaderParameters, then to defaults.
             if (parameters == null)
-                parameters = reader_parameters ?? new ReaderParameters ();
+                parameters = ReaderParameters ?? new ReaderParameters ();
 
             AssemblyDefinition assembly = SearchDirectory (name, GetSearchDirectories (), parameters);
             if (assembly != null)
                 return assembly;
             // Handlers run only after every directory has failed. A null from them still ends in
             // AssemblyResolutionException.
-            if (ResolveFailure_ != null)
+            if (ResolveFailure != null)
             {
-                assembly = ResolveFailure_(this, name);
+                assembly = ResolveFailure(this, name);
 
                 if (assembly != null)
                     return assembly;
@@ -127,7 +85,7 @@ namespace AlreTro
 
             foreach (var directory in directories)
             {
-                 foreach (var extension in extensions)
+                foreach (var extension in extensions)
                 {
                     string file = Path.Combine(directory, name.Name + extension);
                     if (!File.Exists(file))
