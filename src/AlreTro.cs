@@ -140,20 +140,20 @@ namespace AlreTro
 
         public AssemblyDefinition Load(string name)
         {
-            var ass = AssemblyDefinition.ReadAssembly(name, ReaderParameters);
+            var assembly = AssemblyDefinition.ReadAssembly(name, ReaderParameters);
 
             // The assembly is cached with the resolver before anything else, so later reference
             // lookups find this definition instead of reading the file again.
-            _unityResolver.CacheAssembly(ass);
+            _unityResolver.CacheAssembly(assembly);
 
             // Symbols are read and an action set only on the first sighting; loading the same file
             // again still caches the new definition but changes nothing else.
-            if (SeenFirstTime(ass))
+            if (SeenFirstTime(assembly))
             {
-                SafeReadSymbols(ass);
-                SetAction(ass);
+                SafeReadSymbols(assembly);
+                SetAction(assembly);
             }
-            return ass;
+            return assembly;
         }
     }
 

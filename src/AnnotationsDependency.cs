@@ -3,7 +3,7 @@ using System;
 
 namespace AlreTro
 {
-    // This object means for easy adding and removing dependency tranlation records throughout usage
+    // This object means for easy adding and removing dependency tracking records throughout usage
     // via a using() block, eg
     // using(new AnnotationsDependency(<mystore>, dep_1)) {
     //     using(new AnnotationsDependency(<mystore>, dep_2)) {
@@ -14,9 +14,9 @@ namespace AlreTro
     {
         private AnnotationStore store;
 
-        public AnnotationsDependency (AnnotationStore _store, object dep)
+        public AnnotationsDependency (AnnotationStore store, object dep)
         {
-            store = _store;
+            this.store = store;
             store.Push (dep);
         }
 

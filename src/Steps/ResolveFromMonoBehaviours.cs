@@ -20,13 +20,13 @@ namespace AlreTro.Steps
 
         public override void Process(LinkContext context)
         {
-            foreach (var module in context.GetAssemblies())
+            foreach (var assembly in context.GetAssemblies())
             {
                 // The UnityEngine assembly itself or any "UnityEngine.*Module" assembly counts as
                 // an engine module.
-                var isUnityModule = module.Name.Name == "UnityEngine" || (module.Name.Name.StartsWith("UnityEngine.") && module.Name.Name.EndsWith("Module"));
+                var isUnityModule = assembly.Name.Name == "UnityEngine" || (assembly.Name.Name.StartsWith("UnityEngine.") && assembly.Name.Name.EndsWith("Module"));
 
-                foreach (var type in module.MainModule.AllDefinedTypes().Where(IsMonoBehaviourOrScriptableObject))
+                foreach (var type in assembly.MainModule.AllDefinedTypes().Where(IsMonoBehaviourOrScriptableObject))
                 {
                     // mono behaviours can use definitions from UnityEngine.MonoBehaviour
                     // so we should only protect the MonoBehaviour type here.

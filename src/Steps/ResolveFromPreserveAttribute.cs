@@ -60,19 +60,19 @@ namespace AlreTro.Steps
                 MarkTypeForPreserveAttribute(nestedType, context);
         }
 
-        static bool HasPreserveAttribute(ICustomAttributeProvider type)
+        static bool HasPreserveAttribute(ICustomAttributeProvider provider)
         {
-            return type.CustomAttributes.Any(c => IsPreserveAttribute(c.AttributeType));
+            return provider.CustomAttributes.Any(c => IsPreserveAttribute(c.AttributeType));
         }
 
-        public static bool IsPreserveAttribute(TypeReference arg)
+        public static bool IsPreserveAttribute(TypeReference attributeType)
         {
             // Matching is by simple name only, so a PreserveAttribute in any namespace, or any
             // attribute that derives from one, counts.
-            if (arg.Name == "PreserveAttribute")
+            if (attributeType.Name == "PreserveAttribute")
                 return true;
 
-            var type = arg.Resolve();
+            var type = attributeType.Resolve();
             // An attribute type that cannot be resolved is treated as not preserving, unlike the
             // base-type failures that throw.
             if (type == null)
