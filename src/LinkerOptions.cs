@@ -124,7 +124,7 @@ namespace AlreTro
             // fails setup instead of being ignored.
             var unknownArgs = OptionsParser.Prepare (args, typeof (LinkerOptions).Assembly, false).ToList ();
             if (unknownArgs.Count > 0) {
-                Console.WriteLine ($"Unknown arguments : ");
+                Console.WriteLine ("Unknown arguments : ");
                 foreach (var arg in unknownArgs) {
                     Console.WriteLine ($"\t {arg}");
                 }

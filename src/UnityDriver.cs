@@ -57,10 +57,8 @@ namespace AlreTro
             var pipeline = GetStandardPipeline ();
 
             using (var context = GetDefaultContext (pipeline)) {
-                // This value is replaced by the out parameter of ParseArguments.
-                var assemblies = Mono.Linker.I18nAssemblies.All;
                 var custom_steps = new System.Collections.ArrayList ();
-                ParseArguments (pipeline, context, custom_steps, out assemblies);
+                ParseArguments (pipeline, context, custom_steps, out var assemblies);
                 // Custom steps are added after ParseArguments, so the step removals made there do
                 // not affect them.
                 foreach (string custom_step in custom_steps) AddCustomStep (pipeline, custom_step);

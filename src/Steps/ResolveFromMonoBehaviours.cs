@@ -198,7 +198,7 @@ namespace AlreTro.Steps
             if (resolved == null)
                 throw new StrippingResolutionBaseTypeException(type.BaseType, type, apiLevel);
 
-            return IsMonoBehaviourOrScriptableObject(type.BaseType.Resolve(), apiLevel);
+            return IsMonoBehaviourOrScriptableObject(resolved, apiLevel);
         }
     }
 }

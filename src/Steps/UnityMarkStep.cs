@@ -375,7 +375,7 @@ namespace AlreTro.Steps
 					var methodsToMark =
 						staticParents.Select(i => i.Resolve())
 							.SelectMany(i => i.Methods)
-							.Where(m => m.Name == method.Name && Unity.IL2CPP.Metadata.VirtualMethodResolution.MethodSignaturesMatchIgnoreStaticness(m, method))
+							.Where(m => m.Name == method.Name && VirtualMethodResolution.MethodSignaturesMatchIgnoreStaticness(m, method))
 							.Concat(method.Overrides);
 					foreach (var m in methodsToMark)
 						MarkMethod(m);
@@ -449,10 +449,9 @@ namespace AlreTro.Steps
 		// other reason (mostly because they are used during device validation, which uses il2cpp metadata apis)
 		void AddSpecialDependenciesFor(MethodDefinition method)
 		{
-			const string cryptoNamespace = "System.Security.Cryptography";
 			// CryptoConfig.CreateFromName creates types from strings, so stripping cannot see
 			// them; each is kept with its default constructor so it can still be created by name.
-			if (method.DeclaringType.Namespace == cryptoNamespace && method.DeclaringType.Name == "CryptoConfig" && method.Name == "CreateFromName")
+			if (method.DeclaringType.Namespace == s_CryptoNamespace && method.DeclaringType.Name == "CryptoConfig" && method.Name == "CreateFromName")
 			{
 				using (new AnnotationsDependency(Annotations, method))
 				{
@@ -514,14 +513,14 @@ namespace AlreTro.Steps
 			if (fromAssembly == null)
 				return null;
 
-			return fromAssembly.MainModule.GetType(UnityMarkStep.s_CryptoNamespace, typeName);
+			return fromAssembly.MainModule.GetType(s_CryptoNamespace, typeName);
 		}
 
 		void MarkCryptoType(Type type)
 		{
 			// Names are looked up only in the cryptography namespace, so a type from another
 			// namespace would silently miss; it fails early instead.
-			if (type.Namespace != UnityMarkStep.s_CryptoNamespace)
+			if (type.Namespace != s_CryptoNamespace)
 				throw new Exception("Unexpected security type: " + type);
 
 			MarkCryptoType(type.Name);
