@@ -187,8 +187,8 @@ namespace AlreTro.Steps
     <br>
     <div id=""mygraph""></div>
   </body>
-</html>");                
-    }
+</html>");
+            }
         }
     }
 }

@@ -217,7 +217,7 @@ namespace AlreTro.Steps
 			}
 		}
 
-		// 1) u2il works on marked methods, so if a type only got marked because it is used as
+		// 1) il2cpp works on marked methods, so if a type only got marked because it is used as
 		// an argument type, there will be no interface conversion information generated. If
 		// a WinRT projection type is used in that way, we need to explicitly mark at least
 		// one instance method and also mark WinRT callable interfaces so that conversion type
